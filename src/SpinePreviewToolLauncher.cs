@@ -37,6 +37,8 @@ namespace SpinePreviewToolLauncher
         {
             Stopwatch timing = Stopwatch.StartNew();
             _root = Path.Combine("D:\\", "spine预览工具", "current-project");
+            // 没有可写的 D 盘时改用本机用户的 LocalAppData。
+            try { Directory.CreateDirectory(_root); } catch { _root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "spine预览工具", "current-project"); }
             Extract("data.index.html", Path.Combine(_root, "index.html"));
             Extract("data.README.md", Path.Combine(_root, "README.md"));
             Extract("data.icon.png", Path.Combine(_root, "icon.png"));

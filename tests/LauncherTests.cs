@@ -23,10 +23,13 @@ namespace SpinePreviewToolLauncher.Tests
         public readonly Process Process;
         public readonly int Port;
 
-        public Launcher(params string[] versions)
+        public Launcher(params string[] versions) : this(true, versions) { }
+
+        // Without drive D (a file stands where the working folder's "D:\" would be) the launcher uses the local app data folder.
+        public Launcher(bool driveD, params string[] versions)
         {
             Home = Path.Combine(Dir, "home");
-            Root = Path.Combine(Dir, "D:\\", "spine预览工具", "current-project");
+            Root = Path.Combine(driveD ? Path.Combine(Dir, "D:\\") : Path.Combine(Home, ".local", "share"), "spine预览工具", "current-project");
             SpineCom = Path.Combine(Home, ".local", "share", "Spine", "Spine.com");
             Updates = Path.Combine(Home, "Spine", "updates");
             Directory.CreateDirectory(Path.GetDirectoryName(SpineCom));
@@ -37,6 +40,7 @@ namespace SpinePreviewToolLauncher.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(browser));
             File.WriteAllText(browser, "#!/bin/bash\nprintf '%s\\n' \"$@\" > args.txt\nsleep 600 &\necho $! > sleep.pid\nwait\n");
             Run("chmod", "+x \"" + browser + "\" \"" + SpineCom + "\"");
+            if (!driveD) File.WriteAllText(Path.Combine(Dir, "D:\\"), "");
 
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SpinePreviewToolLauncher.exe") + "\"");
             psi.UseShellExecute = false;
@@ -129,6 +133,10 @@ namespace SpinePreviewToolLauncher.Tests
                 string profile = args.Single(a => a.StartsWith("--user-data-dir=")).Substring("--user-data-dir=".Length);
                 Assert.StartsWith(Path.Combine("D:\\", "spine预览工具", "current-project", "browser-profile-s"), profile);
                 Assert.True(Directory.Exists(Path.Combine(l.Dir, profile)));
+            }
+            using (Launcher l = new Launcher(false)) {
+                Assert.True(new FileInfo(Path.Combine(l.Root, "index.html")).Length > 0);
+                Assert.Contains("--app=" + new Uri(Path.Combine(l.Root, "index.html")).AbsoluteUri, File.ReadAllLines(Path.Combine(l.Dir, "args.txt")));
             }
         }
 
