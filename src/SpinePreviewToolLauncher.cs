@@ -208,7 +208,6 @@ namespace SpinePreviewToolLauncher
                     var req = ReadRequest(stream);
                     if (req == null) return;
                     string path = req.Item1, method = req.Item2;
-                    Dictionary<string, string> headers = req.Item3;
                     string body = req.Item4;
                     try { DiagLog("REQ " + method + " " + path + " from " + client.Client.RemoteEndPoint); } catch {}
 
