@@ -240,8 +240,7 @@ namespace SpinePreviewToolLauncher
                             diag["enumFiles"] = fileNames;
                         } catch (Exception ex2) { diag["enumError"] = ex2.Message; }
                         ping["diag"] = diag;
-                        string pingJson = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(ping);
-                        WriteJson(stream, 200, pingJson);
+                        WriteJson(stream, 200, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(ping));
                         return;
                     }
 
@@ -250,15 +249,13 @@ namespace SpinePreviewToolLauncher
                             Dictionary<string, object> result = DoExport(body);
                             JavaScriptSerializer ser = new JavaScriptSerializer();
                             ser.MaxJsonLength = 512 * 1024 * 1024;
-                            string json = ser.Serialize(result);
-                            WriteJson(stream, 200, json);
+                            WriteJson(stream, 200, ser.Serialize(result));
                         } catch (Exception x) {
                             Dictionary<string, object> err = new Dictionary<string, object>();
                             err["ok"] = false;
                             err["error"] = x.Message;
                             DiagLog("Export failed: " + x.Message.Split('\n')[0]);
-                            string errJson = new JavaScriptSerializer().Serialize(err);
-                            WriteJson(stream, 200, errJson);
+                            WriteJson(stream, 200, new JavaScriptSerializer().Serialize(err));
                         }
                         return;
                     }
